@@ -48,7 +48,7 @@ internal class CargoUpgrades : MonoBehaviour
             int height = 2 + Tier * 2; container.m_height = height; container.GetInventory().SetHeight(height);
         }
         // Service RPC: ask the cargo owner to validate, modify, and save the cargo.
-        internal void Request(bool wisp)
+        internal void Request(bool wisp = false)
         {
             // Sends the local player's ID, which the owner uses to look up the player and check
             // their distance and access.
@@ -62,7 +62,7 @@ internal class CargoUpgrades : MonoBehaviour
             if (view && view.IsValid() && sender == view.GetZDO().GetOwner() && Player.m_localPlayer)
                 Player.m_localPlayer.Message(MessageHud.MessageType.Center, message);
         }
-        internal void Upgrade(long sender, long id, bool wisp)
+        internal void Upgrade(long sender, long id, bool wisp = false)
         {
             if (!view || !view.IsValid() || !view.IsOwner()) return;
             Player p = Player.GetPlayer(id);
@@ -73,7 +73,7 @@ internal class CargoUpgrades : MonoBehaviour
             string message = TryUpgrade(wisp);
             view.InvokeRPC(sender, "Skyfarer.ServiceReply", message);
         }
-        internal string TryUpgrade(bool wisp)
+        internal string TryUpgrade(bool wisp = false)
         {
             if (!view || !view.IsValid() || !view.IsOwner()) return "Cargo is unavailable.";
             if (container.IsInUse()) return "Close the cargo chest before upgrading.";

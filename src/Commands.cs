@@ -14,6 +14,7 @@ using UnityEngine.SceneManagement;
 
 namespace Wise.Skyfarer;
 
+/// <summary>Small console commands for testing without cheat menus or mods.</summary>
 internal static class Commands
 {
     internal static void Register()
