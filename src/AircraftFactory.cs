@@ -253,13 +253,14 @@ internal static class AircraftFactory
         t.localRotation = Quaternion.FromToRotation(Vector3.up, b - a);
         Cube(t, "Timber", Vector3.zero, new Vector3(width, (b - a).magnitude, width), material, collision);
     }
-    // Double-sided quad with its centre raised by the camber.
+    // Double-sided quad with its centre raised by the camber; the back face sits 2 cm behind the front.
     static void Panel(Transform parent, string name, Vector3 a, Vector3 b, Vector3 c, Vector3 d, Material material, float camber)
     {
         var root = Child(parent, name, Vector3.zero).gameObject;
         var center = (a + b + c + d) / 4 + Vector3.up * camber;
+        var back = Vector3.Cross(b - a, d - a).normalized * .02f;
         var monsterMesh = new Mesh { name = name };
-        monsterMesh.vertices = new[] { a, b, c, d, center, a, b, c, d, center };
+        monsterMesh.vertices = new[] { a, b, c, d, center, a - back, b - back, c - back, d - back, center - back };
         monsterMesh.uv = new[] { new Vector2(0,0), new Vector2(1,0), new Vector2(1,1), new Vector2(0,1), new Vector2(.5f,.5f), new Vector2(0,0), new Vector2(1,0), new Vector2(1,1), new Vector2(0,1), new Vector2(.5f,.5f) };
         monsterMesh.triangles = new[] { 0,1,4, 1,2,4, 2,3,4, 3,0,4, 5,9,6, 6,9,7, 7,9,8, 8,9,5 };
         monsterMesh.colors = Enumerable.Repeat(Color.white, 10).ToArray();
