@@ -63,6 +63,11 @@ internal static class World
         if (InventoryGui.instance) InventoryGui.instance.Hide();
         foreach (var plane in UnityEngine.Object.FindObjectsByType<Aircraft>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(plane.gameObject);
         foreach (var drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(drop.gameObject);
+        foreach (var other in global::Player.GetAllPlayers().Where(p => p != Player).ToList()) ZNetScene.instance.Destroy(other.gameObject);
+        foreach (var piece in UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(piece.gameObject);
+        Player.GetComponent<PlayerController>().enabled = true;
+        SkyfarerSettings.DurabilityEnabled.Value = false;
+        SkyfarerSettings.MaxHealth.Value = 1800f;
         Run(0.1f);
         Player.transform.position = new Vector3(0f, 32f, 0f);
         Player.SetLookDir(Vector3.forward);

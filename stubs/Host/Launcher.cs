@@ -125,6 +125,7 @@ public static class Launcher
     private static void Goto(string[] args)
     {
         var player = Player.m_localPlayer;
+        if (player.IsAttached()) { Engine.Print("You are seated: press space to get up first."); return; }
         var plane = args[0] is "seat" or "cargo" or "aircraft" ? NearestAircraft() : null;
         if (args[0] is "seat" or "cargo" or "aircraft" && !plane) { Engine.Print("No aircraft is near."); return; }
         Func<(Vector3 stand, Vector3 look)> target = args[0] switch
