@@ -45,11 +45,12 @@ internal static class World
 
     internal static void Run(float seconds) => Engine.Run(seconds);
 
-    /// <summary>A fresh aircraft standing on its wheels at the spot, with the player free beside it.</summary>
+    /// <summary>A fresh aircraft settled at the spot, with the player free 8 m beside it.</summary>
     internal static Aircraft Spawn(Vector3 position, float settle = 2f)
     {
         Boot();
         Reset();
+        Player.transform.position = position + Vector3.right * 8f;
         var plane = UnityEngine.Object.Instantiate(AircraftFactory.Prefab, position, Quaternion.identity).GetComponent<Aircraft>();
         Run(settle);
         return plane;
