@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -42,28 +41,11 @@ public class LoadTests
         Assert.Contains("then skyfarer_spawn", said);
     }
 
-    /// <summary>A copy of the start with its own Skyfarer.cfg, run to the end of the input.</summary>
-    internal static string RunStart(string config, string input, params (string, string)[] environment)
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "skyfarer-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        foreach (var file in new[] { "Host.dll", "Host.runtimeconfig.json", "Host.deps.json", "StandIn.dll", "Wise.Skyfarer.dll", "0Harmony.dll" })
-            File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(dir, file));
-        if (config != null) File.WriteAllText(Path.Combine(dir, "Skyfarer.cfg"), config);
-        var start = new ProcessStartInfo("dotnet", Path.Combine(dir, "Host.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dir };
-        foreach (var (key, value) in environment) start.Environment[key] = value.Replace("{dir}", dir);
-        using var process = Process.Start(start);
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output + "\n--- Skyfarer.cfg ---\n" + File.ReadAllText(Path.Combine(dir, "Skyfarer.cfg"));
-    }
-
     [Fact]
     public void EditedSettingsReachTheHammerPieceAtTheNextStart()
     {
-        var said = RunStart("[Aircraft]\nTopSpeed = 31\nRecipe = Wood:12,Stone:3\nMaxHealth = 5000000\n", "build\nquit\n");
+        var dir = World.CopyStart("[Aircraft]\nTopSpeed = 31\nRecipe = Wood:12,Stone:3\nMaxHealth = 5000000\n");
+        var said = World.Start(dir, "build\nquit\n") + File.ReadAllText(Path.Combine(dir, "Skyfarer.cfg"));
         Assert.Contains("Surtling Skyfarer [Misc] at piece_workbench: Wood 12, Stone 3", said);
         Assert.Contains("MaxHealth = 1000000", said);
         Assert.Contains("TopSpeed = 31", said);

@@ -2,6 +2,7 @@
 // prints collected, and helpers to spawn aircraft and to act as the player does.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -82,5 +83,29 @@ internal static class World
         other.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, id);
         other.GetComponent<PlayerController>().enabled = false;
         return other;
+    }
+
+    /// <summary>A copy of the start in a folder of its own, with the given Skyfarer.cfg beside the DLL.</summary>
+    internal static string CopyStart(string config = null)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "skyfarer-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        foreach (var file in new[] { "Host.dll", "Host.runtimeconfig.json", "Host.deps.json", "StandIn.dll", "Wise.Skyfarer.dll", "0Harmony.dll" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(dir, file));
+        if (config != null) File.WriteAllText(Path.Combine(dir, "Skyfarer.cfg"), config);
+        return dir;
+    }
+
+    /// <summary>Runs that copy of the start on the input, as `dotnet run --project stubs/Host` would, and returns what it printed.</summary>
+    internal static string Start(string dir, string input, params (string key, string value)[] environment)
+    {
+        var start = new ProcessStartInfo("dotnet", Path.Combine(dir, "Host.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dir };
+        foreach (var (key, value) in environment) start.Environment[key] = value;
+        using var process = Process.Start(start);
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
     }
 }

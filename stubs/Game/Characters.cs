@@ -76,7 +76,14 @@ public class Player : Humanoid
     public void SetGodMode(bool godMode) => m_godMode = godMode;
     public bool InIntro() => false;
     public Vector3 GetLookDir() => m_lookDir;
-    public void SetLookDir(Vector3 dir) { if (dir.sqrMagnitude > 1e-6f) m_lookDir = dir.normalized; }
+    /// <summary>A free character turns its body to face where it looks.</summary>
+    public void SetLookDir(Vector3 dir)
+    {
+        if (dir.sqrMagnitude < 1e-6f) return;
+        m_lookDir = dir.normalized;
+        var flat = Vector3.ProjectOnPlane(m_lookDir, Vector3.up);
+        if (!m_attached && flat.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(flat);
+    }
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
