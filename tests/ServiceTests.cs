@@ -47,6 +47,23 @@ public class ServiceTests
     }
 
     [Fact]
+    public void AfterAReloadTheLinkReconnectsTheChestWithoutADuplicate()
+    {
+        var plane = World.Spawn(new Vector3(-40f, 34f, 200f));
+        string link = plane.GetComponent<ZNetView>().GetZDO().GetString(CargoLinks.Key);
+        CargoSmoke.AddWood(Cargo(plane).Container, 7);
+        ZNet.instance.Save(true);
+        SystemResourceManager.FastLoadScene("main");
+        World.Run(0.1f);
+        World.Player.transform.position = new Vector3(-32f, 32f, 200f);
+        World.Run(1f);
+        var restored = UnityEngine.Object.FindObjectsByType<Aircraft>(FindObjectsSortMode.None).Single(a => a.GetComponent<ZNetView>().GetZDO().GetString(CargoLinks.Key) == link);
+        Assert.Single(UnityEngine.Object.FindObjectsByType<SkyCargo>(FindObjectsSortMode.None), c => c.GetComponent<ZNetView>().GetZDO().GetString(CargoLinks.Key) == link);
+        Assert.Equal(7, Cargo(restored).Container.GetInventory().CountItems("$item_wood"));
+        Assert.True(Vector3.Distance(Cargo(restored).transform.position, restored.transform.TransformPoint(CargoHold.Offset)) < 0.01f);
+    }
+
+    [Fact]
     public void ServicesMenuOpensOnTheEmptyHelmBlocksInputFreesTheCursorAndCloses()
     {
         var plane = World.Spawn(new Vector3(40f, 34f, 120f));
