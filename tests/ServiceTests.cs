@@ -81,9 +81,11 @@ public class ServiceTests
         Assert.False(AircraftServices.IsOpen);
         World.Act("press shift+e", "goto 40 32 140");
         Assert.False(AircraftServices.IsOpen);
-        World.Act("goto seat 1", "press shift+e");
-        plane.RequestSeat(1);
-        World.Run(0.1f);
+        World.Act("goto seat 0", "press shift+e", "goto cargo", "press e");
+        Assert.True(AircraftServices.IsOpen && InventoryGui.IsVisible());
+        Assert.Contains("[Message] Close the cargo chest before upgrading.", World.Act("click Expand"));
+        World.Act("press esc", "goto seat 1", "press e");
+        Assert.True(World.Player.IsAttached());
         Assert.False(AircraftServices.IsOpen);
     }
 
@@ -157,7 +159,7 @@ public class ServiceTests
         var chest = Cargo(plane).Container;
         Assert.Contains("[Message] Place 1 Wisp in cargo first.", World.Act("goto seat 0", "press shift+e", "click Bind"));
         Add(chest, "Wisp", 2);
-        var said = World.Act("press shift+e", "click Bind", "wait 0.1", "look", "press shift+e", "click Bind");
+        var said = World.Act("click Bind", "wait 0.1", "look", "click Bind");
         Assert.Contains("[Message] Wisp bound: mist clearing enabled.", said);
         Assert.Contains("Mist-clearing volume: 35 m radius, centre 10.6 m ahead", said);
         Assert.Contains("Light \"Bound Skyfarer wisp\"", said);

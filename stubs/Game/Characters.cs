@@ -1,6 +1,6 @@
 // Stand-in for the game's characters: the player (walking and falling to the ground, attaching to
 // a point and following it, doodad control, Use on the nearest interactable, hammer removal and a
-// melee hit on the piece ahead), its controller that turns keys into controls, the game's input
+// melee hit on the piece ahead), its controller that turns movement and action keys into controls, the game's input
 // buttons read from the Input System, and the camera with its mouse capture.
 using System;
 using System.Collections.Generic;
@@ -174,8 +174,18 @@ public class Player : Humanoid
         if (attack) Hit();
     }
 
-    /// <summary>Use on the nearest interactable within reach of the eye; alt with Shift held.</summary>
-    internal void UseNearest(bool alt)
+    /// <summary>
+    /// The local player's own keys, unless an inventory is open: Use on the nearest interactable
+    /// (alt with Shift held) and the hammer's removal on the middle mouse button.
+    /// </summary>
+    private void Update()
+    {
+        if (this != m_localPlayer || InventoryGui.IsVisible()) return;
+        if (ZInput.GetButtonDown("Use")) UseNearest(ZInput.GetButton("AltPlace"));
+        if (ZInput.GetButtonDown("Remove")) RemovePiece();
+    }
+
+    private void UseNearest(bool alt)
     {
         var eye = m_eye.position;
         var target = FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).OfType<Interactable>()
@@ -183,8 +193,6 @@ public class Player : Humanoid
             .Where(t => t.distance <= m_maxInteractDistance).OrderBy(t => t.distance).FirstOrDefault().interactable;
         target?.Interact(this, false, alt);
     }
-
-    internal bool Remove() => RemovePiece();
 
     /// <summary>The hammer's removal: the piece under the camera ray, if its rules allow.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -273,8 +281,6 @@ public class PlayerController : MonoBehaviour
         m_character.SetControls(move, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), false, false,
             ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"), ZInput.GetButtonDown("Crouch"),
             ZInput.GetButton("Run"), false, false);
-        if (ZInput.GetButtonDown("Use")) m_character.UseNearest(ZInput.GetButton("AltPlace"));
-        if (ZInput.GetButtonDown("Remove")) m_character.Remove();
     }
 
     /// <summary>No while an inventory is open.</summary>
