@@ -48,9 +48,9 @@ internal static class Content
         return go;
     }
 
-    private static T Box<T>(GameObject go, Vector3 center, Vector3 size, bool trigger = false) where T : BoxCollider
+    private static BoxCollider Box(GameObject go, Vector3 center, Vector3 size, bool trigger = false)
     {
-        var box = go.AddComponent<T>();
+        var box = go.AddComponent<BoxCollider>();
         box.center = center;
         box.size = size;
         box.isTrigger = trigger;
@@ -75,7 +75,7 @@ internal static class Content
         go.AddComponent<ZNetView>().m_persistent = true;
         go.AddComponent<Piece>().m_name = "$piece_" + name.Replace("piece_", "");
         go.AddComponent<WearNTear>().m_health = health;
-        Box<BoxCollider>(go, new Vector3(0, size.y / 2f, 0), size);
+        Box(go, new Vector3(0, size.y / 2f, 0), size);
         return go;
     }
 
@@ -88,7 +88,7 @@ internal static class Content
         glow.color = new Color(1f, 0.5f, 0.2f);
         coreAttach.AddComponent<MeshRenderer>().sharedMaterial = Blank("surtlingcore", "Custom/Item");
         coreAttach.AddComponent<LODGroup>();
-        Box<BoxCollider>(coreAttach, Vector3.zero, Vector3.one * 0.3f);
+        Box(coreAttach, Vector3.zero, Vector3.one * 0.3f);
         var wisp = Item("Wisp");
         Make("attach", "item", wisp.transform).AddComponent<MeshRenderer>().sharedMaterial = Blank("wisp", "Custom/Item");
         var table = Make("_HammerPieceTable", "Default").AddComponent<PieceTable>();
@@ -140,12 +140,12 @@ internal static class Content
         wear.m_staticPosition = wear.m_supports = false;
         karve.AddComponent<ZSyncTransform>();
         karve.AddComponent<LODGroup>();
-        Box<BoxCollider>(Make("hull", "vehicle", karve.transform), new Vector3(0f, 0.4f, 0f), new Vector3(2.6f, 1.2f, 8f));
+        Box(Make("hull", "vehicle", karve.transform), new Vector3(0f, 0.4f, 0f), new Vector3(2.6f, 1.2f, 8f));
         var onboard = Make("OnboardTrigger", "character_trigger", karve.transform);
         onboard.transform.localScale = new Vector3(2.4f, 3f, 8f);
-        Box<BoxCollider>(onboard, Vector3.zero, Vector3.one, true);
+        Box(onboard, Vector3.zero, Vector3.one, true);
         ship.m_shipControlls = Make("rudder", "vehicle", karve.transform).AddComponent<ShipControlls>();
-        ship.m_floatCollider = Box<BoxCollider>(Make("FloatCollider", "vehicle", karve.transform), Vector3.zero, new Vector3(2.5f, 0.5f, 8f), true);
+        ship.m_floatCollider = Box(Make("FloatCollider", "vehicle", karve.transform), Vector3.zero, new Vector3(2.5f, 0.5f, 8f), true);
         var sail = Make("sail", "vehicle", karve.transform).AddComponent<SkinnedMeshRenderer>();
         var cloth = Blank("sail", "Custom/Creature");
         cloth.mainTexture = new Texture2D(256, 256);
@@ -188,9 +188,9 @@ internal static class Content
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         new GameObject("Mist").AddComponent<ParticleMist>();
         var island = new GameObject("Island") { layer = LayerMask.NameToLayer("terrain") };
-        Box<BoxCollider>(island, new Vector3(0f, GroundHeight - 50f, 0f), new Vector3(IslandHalfSize * 2f, 100f, IslandHalfSize * 2f));
+        Box(island, new Vector3(0f, GroundHeight - 50f, 0f), new Vector3(IslandHalfSize * 2f, 100f, IslandHalfSize * 2f));
         var seaFloor = new GameObject("Sea floor") { layer = LayerMask.NameToLayer("terrain") };
-        Box<BoxCollider>(seaFloor, new Vector3(0f, -50f, 0f), new Vector3(20000f, 100f, 20000f));
+        Box(seaFloor, new Vector3(0f, -50f, 0f), new Vector3(20000f, 100f, 20000f));
         var player = UnityEngine.Object.Instantiate(prefabs["Player"], new Vector3(0f, GroundHeight, 0f), Quaternion.identity).GetComponent<Player>();
         var zdo = player.GetComponent<ZNetView>().GetZDO();
         zdo.Set(ZDOVars.s_playerID, Game.instance.GetPlayerProfile().GetPlayerID());
