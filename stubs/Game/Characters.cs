@@ -247,7 +247,7 @@ public class Player : Humanoid
         float dt = Time.fixedDeltaTime;
         var pos = transform.position + m_moveDir * (m_run ? 7f : 4f) * dt;
         float ground = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 0f;
-        if (Physics.Raycast(pos + Vector3.up * 2f, Vector3.down, out var hit, 1000f, LayerMask.GetMask("Default", "static_solid", "piece", "terrain"), QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(pos + Vector3.up * 2f, Vector3.down, out var hit, 1000f, Content.GroundMask, QueryTriggerInteraction.Ignore))
             ground = MathF.Max(ground, hit.point.y);
         if (pos.y > ground + 0.001f)
         {

@@ -13,6 +13,8 @@ using UnityEngine.InputSystem;
 internal static class Content
 {
     internal const float GroundHeight = 32f, WaterLevel = 30f, IslandHalfSize = 250f;
+    /// <summary>What characters, dropped items and pieces stand on.</summary>
+    internal static readonly int GroundMask = LayerMask.GetMask("Default", "static_solid", "piece", "terrain");
     private static GameObject holder;
     private static readonly Dictionary<string, GameObject> prefabs = new();
 

@@ -52,7 +52,7 @@ public class ItemDrop : MonoBehaviour
     /// <summary>Drops the stack where given, lying on whatever ground is below.</summary>
     internal static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
-        if (Physics.Raycast(position + Vector3.up, Vector3.down, out var hit, 1000f, LayerMask.GetMask("Default", "static_solid", "piece", "terrain"), QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(position + Vector3.up, Vector3.down, out var hit, 1000f, Content.GroundMask, QueryTriggerInteraction.Ignore))
             position.y = hit.point.y;
         var drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();

@@ -145,7 +145,7 @@ public class WearNTear : MonoBehaviour
     public void UpdateWear(float time)
     {
         if (!m_nview.IsValid() || !m_supports || m_noSupportWear) return;
-        bool supported = Physics.RaycastAll(transform.position + Vector3.up * 0.1f, Vector3.down, 1f, LayerMask.GetMask("Default", "static_solid", "piece", "terrain"))
+        bool supported = Physics.RaycastAll(transform.position + Vector3.up * 0.1f, Vector3.down, 1f, Content.GroundMask)
             .Any(hit => !hit.collider.transform.IsChildOf(transform));
         if (!supported) ApplyDamage(m_health * 0.1f);
     }
