@@ -80,7 +80,6 @@ namespace UnityEngine
             colors = new Dictionary<string, Color>(source.colors);
         }
         public void SetColor(string propertyName, Color value) => colors[propertyName] = value;
-        public Color GetColor(string propertyName) => colors.TryGetValue(propertyName, out var c) ? c : Color.white;
     }
 
     public class Renderer : Component
@@ -123,7 +122,7 @@ namespace UnityEngine
 
     public class ParticleSystemForceField : Behaviour
     {
-        public float startRange, endRange = 1f;
+        public float endRange = 1f;
     }
 
     public static class SystemInfo

@@ -33,8 +33,6 @@ public class GUIStyle
 public class GUISkin
 {
     public GUIStyle label = new();
-    public GUIStyle box = new();
-    public GUIStyle button = new();
 }
 
 public class GUIContent

@@ -42,7 +42,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 normal)
     {
@@ -205,7 +204,6 @@ public static class Mathf
     public static float Tan(float f) => MathF.Tan(f);
     public static float Asin(float f) => MathF.Asin(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
@@ -243,6 +241,4 @@ public struct Bounds
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
     public Vector3 size => extents * 2f;
-    public Vector3 min => center - extents;
-    public Vector3 max => center + extents;
 }

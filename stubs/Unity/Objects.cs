@@ -182,8 +182,6 @@ public class Transform : Component, IEnumerable
     public override string name { get => gameObjectRef.name; set => gameObjectRef.name = value; }
     public Transform parent { get => parentRef; set => SetParent(value, true); }
     public Transform root => parentRef is null ? this : parentRef.root;
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
     public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -238,7 +236,6 @@ public class Transform : Component, IEnumerable
         var unscaled = Quaternion.Inverse(localRot) * (local - localPos);
         return new Vector3(unscaled.x / localScl.x, unscaled.y / localScl.y, unscaled.z / localScl.z);
     }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)

@@ -43,7 +43,6 @@ public class Rigidbody : Component
     }
 
     public void MoveRotation(Quaternion rot) => rotation = rot;
-    public void MovePosition(Vector3 pos) => position = pos;
 
     internal void Integrate(float dt)
     {
@@ -213,7 +212,6 @@ public struct LayerMask
         return table;
     }
     public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
     public static int GetMask(params string[] layerNames) =>
         layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (mask, l) => mask | (1 << l));
 }
