@@ -279,8 +279,8 @@ internal class CargoHold : MonoBehaviour
 }
 
 /// <summary>
-/// The connected chest container. Sits on the chest itself, keeps it on its craft even when the
-/// craft isn't loaded locally, and drops its contents once the craft is gone.
+/// Sits on the chest itself, keeps it on its craft even when the craft isn't loaded locally, and
+/// drops its contents once the craft is gone.
 /// </summary>
 internal class SkyCargo : MonoBehaviour
 {
@@ -368,8 +368,7 @@ internal class SkyCargo : MonoBehaviour
 }
 
 /// <summary>
-/// Small deterministic links between aircraft and their chest objects. Maps each link to the record
-/// ID of its craft and of its chest for the current network session.
+/// Maps each link to the record ID of its craft and of its chest for the current network session.
 /// </summary>
 internal static class CargoLinks
 {
@@ -421,7 +420,6 @@ internal static class CargoLinks
         var index = cargo ? Chests : Planes;
         var found = Lookup(index, link, cargo);
         if (found != null) return found;
-        // One bounded ZDO repair scan fixes a missed registration without a steady scan.
         if (Time.time >= nextScan)
         {
             nextScan = Time.time + 2;
@@ -445,7 +443,6 @@ internal static class CargoLinks
     }
 }
 
-/// <summary>Isolated native chest/drop/reload validation.</summary>
 internal static class CargoSmoke
 {
     /// <summary>
@@ -487,7 +484,6 @@ internal static class CargoSmoke
         check(Physics.RaycastAll(collider.bounds.center + Vector3.right * 2, Vector3.left, 3, LayerMask.GetMask("piece", "Default", "static_solid")).Any(hit => hit.collider == collider), "Cargo collider is reachable by the game's default interaction ray query");
         AddWood(container, 7);
         check(inventory.CountItems("$item_wood") == 7 && cargoView.GetZDO().GetByteArray(ZDOVars.s_items) != null, "Putting items in cargo writes its persistent inventory");
-        // Exercise the same native inventory GUI the player uses.
         // Puts the player 1 unit beside the chest and refreshes physics and network position, so
         // Interact passes its distance checks.
         player.transform.position = player.GetComponent<Rigidbody>().position = cargo.transform.position + Vector3.right;
@@ -496,18 +492,12 @@ internal static class CargoSmoke
         player.GetComponent<ZSyncTransform>().SyncNow();
         ZNet.instance.SetReferencePosition(player.transform.position);
         container.Interact(player, false, false);
-        // Native chest inventory updates open UI after the synchronized open RPC.
-        // Sample across that round-trip; also capture enough state to distinguish
-        // closed inventory, a rejected interaction and an immediately canceled UI.
         Plugin.Log.LogInfo($"CARGO_UI_OPEN visible={InventoryGui.IsVisible()} inUse={container.IsInUse()} open={InventoryGui.instance.IsContainerOpen()} owner={container.IsOwner()} distance={Vector3.Distance(player.transform.position, cargo.transform.position)} active={InventoryGui.instance.isActiveAndEnabled} cutscene={player.InCutscene()} teleport={player.IsTeleporting()} components={String.Join(",", cargo.GetComponents<Component>().Select(c => c.GetType().Name))}");
         yield return new WaitForSeconds(0.2f);
         Plugin.Log.LogInfo($"CARGO_UI_AFTER visible={InventoryGui.IsVisible()} inUse={container.IsInUse()} open={InventoryGui.instance.IsContainerOpen()} owner={container.IsOwner()} distance={Vector3.Distance(player.transform.position, cargo.transform.position)} active={InventoryGui.instance.isActiveAndEnabled} cutscene={player.InCutscene()} teleport={player.IsTeleporting()}");
         check(InventoryGui.IsVisible() && container.IsInUse(), "Cargo opens in the normal chest inventory UI");
         InventoryGui.instance.Hide();
         container.SetInUse(false);
-        // Opening/storing cargo may transfer only the cargo chest ZDO. The aircraft
-        // remains pilot-owned; exercise the native authority checks, then put
-        // ownership back.
         // Each chest RPC is sent with a sender ID 789 above the craft owner's, so the check can
         // tell the new chest owner apart and confirm the craft keeps its owner; finally puts the
         // chest's owner back.
@@ -523,7 +513,6 @@ internal static class CargoSmoke
             }
         }
         finally { cargoView.GetZDO().SetOwner(cargoOriginal); }
-        // Distinct aircraft removal drops and destroys its cargo.
         // The second craft is placed 60 units away and made kinematic so it stays still during the
         // hammer checks.
         var doomed = Object.Instantiate(AircraftFactory.Prefab, plane.transform.position + Vector3.right * 60, Quaternion.identity).GetComponent<Aircraft>();
@@ -552,8 +541,6 @@ internal static class CargoSmoke
         check(!(bool)AccessTools.Method(typeof(Player), "CheckCanRemovePiece").Invoke(player, [piece]), "Hammer retains the nearby-workbench requirement");
         var bench = Object.Instantiate(PrefabManager.Instance.GetPrefab("piece_workbench"), aim + Vector3.right * 8, Quaternion.identity);
         yield return null; // Let Piece.Start publish the nearby workbench.
-        // Workbench registers from its normal component Start.
-        // Keep the synthetic hammer ray's target fixed while testing construction.
         camera.position = aim + Vector3.right * 4;
         camera.LookAt(aim);
         Physics.SyncTransforms();

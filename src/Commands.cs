@@ -14,7 +14,6 @@ using UnityEngine.SceneManagement;
 
 namespace Wise.Skyfarer;
 
-/// <summary>Small console commands for testing without cheat menus or mods.</summary>
 internal static class Commands
 {
     internal static void Register()

@@ -389,8 +389,6 @@ public class RuntimeSmoke : MonoBehaviour
         Plugin.Log.LogInfo($"GEAR_SETTLE position={plane.transform.position} velocity={plane.Body.linearVelocity} " +
             $"grounded={plane.Gear.GroundedCount} frozen={plane.StreamingSuspended} kinematic={plane.Body.isKinematic}");
         Check(plane.Gear.GroundedCount == 4, "All four wagon wheels support the stationary aircraft");
-        // True reverse is distinct from negative forward throttle.
-        // A separate test verifies brakes still override it.
         PlayerController testController = player.GetComponent<PlayerController>();
         // The player controller is disabled during the ControlSmoke.Drive calls and re-enabled
         // afterwards. The four calls differ only in input, duration and two flags, and the checks
@@ -506,10 +504,6 @@ public class RuntimeSmoke : MonoBehaviour
         Check(view.GetZDO().GetFloat(ZDOVars.s_health, wear.m_health) == wear.m_health,
             "Aircraft stays at full health after a real collision");
         UnityEngine.Object.Destroy(wall);
-
-        // ── Restart-preservation flight state ────────────────────────────────
-        // The flight and handling phases are complete. Reach a real, stable
-        // partial throttle as a passenger before saving the world.
         player.StopDoodadControl();
         plane.Body.isKinematic = true;
         // The pilot leaves and takes passenger seat 1. That seat is the occupant the reload run

@@ -163,8 +163,6 @@ public class Aircraft : MonoBehaviour
         throttle = StoredThrottle();
         // Local wear settings apply on every instance; only the owner rescales stored health.
         AircraftDurability.Apply(this);
-        // A low center of mass makes the natural attitude a settled float
-        // rather than a wobble around the physics origin.
         body.centerOfMass = new Vector3(0f, -0.2f, 0f);
     }
 
@@ -231,7 +229,6 @@ public class Aircraft : MonoBehaviour
             // rider's first heartbeat arrives.
             lastHeartbeat[index] = Time.time;
             // Handing the pilot seat to another player transfers simulation ownership to them.
-            // Migrate ownership to the pilot only on an explicit seat request.
             if (index == 0 && view.GetZDO().GetOwner() != sender)
             {
                 // The transform is pushed before handing over and the object is force-sent, so the
@@ -547,8 +544,6 @@ public class Aircraft : MonoBehaviour
             }
             if (Time.time - emptySince >= 0.5f)
             {
-                // Clear the local pilot shadow too, or returning authority
-                // would reapply a stale thrust.
                 throttle = localThrottle = roll = climb = rudder = 0f;
                 brake = reverse = false;
             }
@@ -597,8 +592,6 @@ public class Aircraft : MonoBehaviour
         // Lift authority eases from 0 at 3 m/s to 1 at 8 m/s; at 5.5 m/s it is 0.5.
         float authority = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(3f, 8f, speed));
         // On the ground, lift only builds while climbing without reverse.
-        // Wheels carry speeds that are flyable in the air. Lift off only
-        // while climbing forward.
         if (grounded && (climb <= 0f || reverse))
         {
             authority = 0f;
