@@ -40,7 +40,7 @@ internal static class AcrobaticSmoke
             var current=plane.Body.rotation;var delta=Quaternion.Inverse(previous)*current;delta.ToAngleAxis(out var angle,out var deltaAxis);
             if(angle>180f)angle-=360f;
             // The aircraft starts at identity, so its body axes match the control vectors supplied to LocalInput.
-            if(angle>.0001f)total+=Vector3.Dot(deltaAxis,axis)*angle;previous=current;
+            if(Mathf.Abs(angle)>.0001f)total+=Vector3.Dot(deltaAxis,axis)*angle;previous=current;
             minY=Mathf.Min(minY,plane.Body.position.y);maxY=Mathf.Max(maxY,plane.Body.position.y);
             inverted|=Vector3.Dot(current*Vector3.up,Vector3.up)<-.95f;
             vertical|=Mathf.Abs((current*Vector3.forward).y)>.98f;

@@ -9,7 +9,7 @@ using Jotunn.Managers;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 internal class CargoHold : MonoBehaviour
 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 internal static class AircraftDurability
 {

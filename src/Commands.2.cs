@@ -1,7 +1,7 @@
 using HarmonyLib;
 using UnityEngine;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 /// <summary>Small console commands for testing without cheat menus or mods.</summary>
 internal static class Commands

@@ -2,7 +2,7 @@ using System.Collections;
 using HarmonyLib;
 using UnityEngine;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 internal static class ControlSmoke
 {
@@ -53,6 +53,7 @@ internal static class ControlSmoke
 
         plane.transform.rotation = plane.Body.rotation = Quaternion.identity;
         plane.Body.linearVelocity = Vector3.forward * (held * 22f);
+        plane.Body.angularVelocity = Vector3.zero;
         Physics.SyncTransforms();
         var upStart = plane.transform.position.y;
         yield return Drive(plane, Vector3.back, false, false, 1f);

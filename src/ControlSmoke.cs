@@ -88,6 +88,7 @@ internal static class ControlSmoke
 
         plane.transform.rotation = plane.Body.rotation = Quaternion.identity;
         plane.Body.linearVelocity = Vector3.forward * (held * 22f);
+        plane.Body.angularVelocity = Vector3.zero;
         Physics.SyncTransforms();
         float upStart = plane.transform.position.y;
         // This is the S test, mirroring the W test: same reset, same speed, opposite thresholds.

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 internal static class DurabilitySmoke
 {

@@ -67,6 +67,7 @@ internal static class FeatureSmoke
             // moves 20 m from it.
             float until = Time.time + 25f;
             while (ZNetScene.instance.FindInstance(data.m_uid) == null && Time.time < until) yield return null;
+            check(ZNetScene.instance.FindInstance(data.m_uid) != null, "Tagged aircraft loads after a full process restart");
             Aircraft restored = ZNetScene.instance.FindInstance(data.m_uid).GetComponent<Aircraft>();
             yield return CheckCargo(restored, check);
             check(restored.IsValid, "Upgraded aircraft persists across a full process restart");
@@ -82,12 +83,13 @@ internal static class FeatureSmoke
         plane.Body.isKinematic = true;
         Move(player, start + Vector3.right * 20f);
         // Waits up to 15 s for the hold to have cargo and the area to be ready, then continues
-        // either way.
+        // either way; only a hold still without cargo fails.
         float deadline = Time.time + 15f;
         while ((plane.GetComponent<CargoHold>().Cargo == null ||
                 !ZNetScene.instance.IsAreaReady(start)) && Time.time < deadline) yield return null;
         ZNetView view = plane.GetComponent<ZNetView>();
         SkyCargo cargo = plane.GetComponent<CargoHold>().Cargo;
+        check(cargo != null, "Cargo hold receives its linked cargo chest");
         CargoUpgrades upgrade = cargo.GetComponent<CargoUpgrades>();
         check(!view.GetZDO().Distant && !cargo.GetComponent<ZNetView>().GetZDO().Distant,
             "Hull and cargo do not stream as distant physics objects");
@@ -255,6 +257,7 @@ internal static class FeatureSmoke
             Move(player, parked + Vector3.right * 20f + Vector3.up * 5f);
             deadline = Time.time + 25f;
             while (ZNetScene.instance.FindInstance(id) == null && Time.time < deadline) yield return null;
+            check(ZNetScene.instance.FindInstance(id) != null, "Returning reloads the aircraft instance, cycle " + cycle);
             // plane is replaced with the newly loaded instance, and every later step uses it.
             plane = ZNetScene.instance.FindInstance(id).GetComponent<Aircraft>();
             plane.Body.isKinematic = true;
@@ -323,6 +326,7 @@ internal static class FeatureSmoke
         CargoHold hold = plane.GetComponent<CargoHold>();
         while ((hold.Cargo == null || hold.Cargo.Container.GetInventory().CountItems("$item_coal") != 3)
                && Time.time < deadline) yield return null;
+        check(hold.Cargo != null, "Reloaded aircraft receives its linked cargo chest");
         Inventory inventory = hold.Cargo.Container.GetInventory();
         check(inventory.GetHeight() == 6 && inventory.GetAllItems().Any(i =>
                 i.m_shared.m_name == "$item_coal" && i.m_gridPos == new Vector2i(4, 5)),

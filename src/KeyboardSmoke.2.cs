@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 internal static class KeyboardSmoke
 {

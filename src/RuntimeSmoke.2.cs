@@ -11,7 +11,7 @@ using SoftReferenceableAssets.SceneManagement;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 public class RuntimeSmoke : MonoBehaviour
 {

@@ -5,7 +5,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 /// <summary>The connected chest container.</summary>
 internal class SkyCargo : MonoBehaviour
