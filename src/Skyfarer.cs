@@ -12,10 +12,8 @@ using UnityEngine;
 
 namespace Wise.Skyfarer;
 
-// REQ-MOD-1, REQ-OWN-1
 public class Aircraft : MonoBehaviour
 {
-    // REQ-SEAT-1
     internal static readonly int[] SeatKeys = new[]
     {
         "skyfarer.pilot".GetStableHashCode(),
@@ -116,7 +114,6 @@ public class Aircraft : MonoBehaviour
     internal float Clearance => clearance;
     internal Rigidbody Body => body;
 
-    // REQ-FLIGHT-5
     internal bool StartPlaytestCruise()
     {
         var player = Player.m_localPlayer;
@@ -142,7 +139,6 @@ public class Aircraft : MonoBehaviour
         return true;
     }
 
-    // REQ-MOD-3, REQ-MP-1
     private void Awake()
     {
         view = GetComponent<ZNetView>();
@@ -246,7 +242,7 @@ public class Aircraft : MonoBehaviour
 
     private void RPC_SeatReply(long sender, int index, int request, bool granted, float currentThrottle)
     {
-        // REQ-SEAT-3: a matching authoritative reply also refreshes the rider's current model throttle.
+        // A matching authoritative reply also refreshes the rider's current model throttle.
         if (!IsValid || !Player.m_localPlayer || index < 0 || index >= 5 || sender != pendingOwner
             || index != pendingSeat || request != pendingRequest)
         {
@@ -338,7 +334,6 @@ public class Aircraft : MonoBehaviour
         return Mathf.Clamp01(stored);
     }
 
-    // REQ-FLIGHT-1
     internal void LocalInput(Vector3 move, bool throttleUp, bool throttleDown, bool wheelBrake = false,
         float rudderInput = 0f, bool wheelReverse = false)
     {
@@ -364,7 +359,6 @@ public class Aircraft : MonoBehaviour
         view.InvokeRPC("Skyfarer.Input", Player.m_localPlayer.GetPlayerID(), data, rudderInput, wheelBrake, wheelReverse);
     }
 
-    // REQ-FLIGHT-1, REQ-FLIGHT-3
     private void RPC_Input(long sender, long id, Vector3 input, float rudderInput, bool wheelBrake, bool wheelReverse)
     {
         if (!IsValid || !view.IsOwner() || Occupant(0) != id || !AuthenticatedPlayer(sender, id))
@@ -389,7 +383,7 @@ public class Aircraft : MonoBehaviour
 
     private static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
 
-    // REQ-PHYS-7, REQ-RECOV-1: pilot seat, passenger seats and players standing
+    // Pilot seat, passenger seats and players standing
     // in the hull all count as riders.
     internal bool HasRiders()
     {
@@ -447,7 +441,7 @@ public class Aircraft : MonoBehaviour
         }
     }
 
-    // REQ-PHYS-1: Use repeatable fixed-step force and torque math; do not rely
+    // Use repeatable fixed-step force and torque math; do not rely
     // on frame timing or render-coupled motion.
     private void FixedUpdate()
     {
@@ -526,7 +520,6 @@ public class Aircraft : MonoBehaviour
         }
         else if (Occupant(0) == 0 || Time.time - lastInput > 1.5f)
         {
-            // REQ-FLIGHT-2
             roll = climb = rudder = 0f;
             brake = reverse = false;
         }
@@ -560,8 +553,8 @@ public class Aircraft : MonoBehaviour
         // normal, which is a dot product above 0.5.
         bool grounded = Gear.GroundedCount > 0 && Vector3.Dot(transform.up, Gear.GroundNormal) > 0.5f;
 
-        // REQ-PHYS-3: Use current global water level; do not hard-code sea level.
-        // REQ-PHYS-4: Use current terrain/static collision query at the aircraft position.
+        // Use current global water level; do not hard-code sea level.
+        // Use current terrain/static collision query at the aircraft position.
         var position = body.position;
         var velocity = body.linearVelocity;
         float waterLevel = Floating.GetWaterLevel(position, ref water);
@@ -583,8 +576,8 @@ public class Aircraft : MonoBehaviour
         // Position y 30 over ground at 12 gives clearance 17; it is never below 0.
         clearance = Mathf.Max(0f, position.y - terrain - 1f);
 
-        // REQ-FLIGHT-2, REQ-FLIGHT-4: Use high-response coupled rotational authority.
-        // REQ-PHYS-1: Use rigidbody force/torque rather than direct transform snapping.
+        // Use high-response coupled rotational authority.
+        // Use rigidbody force/torque rather than direct transform snapping.
         var forward = body.rotation * Vector3.forward;
         float speed = velocity.magnitude;
         // aero scales control response: 0 at rest, 1 from 7 m/s.
@@ -629,7 +622,7 @@ public class Aircraft : MonoBehaviour
             // On the ground, climb adds up to 6 m/s² scaled by aero on top of the authority lift.
             lift += climb * 6f * aero;
         }
-        // REQ-PHYS-5: Treat this as hydrostatic support with damping.
+        // Treat this as hydrostatic support with damping.
         float floatError = waterLevel + 0.45f - position.y;
         if (floatError > 0f)
         {
@@ -743,7 +736,6 @@ public class Aircraft : MonoBehaviour
             textStyle);
     }
 
-    // REQ-RECOV-1
     internal bool StreamingSuspended => suspended;
 
     private void RegisterUtilityRpcs()
@@ -794,7 +786,6 @@ public class Aircraft : MonoBehaviour
         return false;
     }
 
-    // REQ-RECOV-3
     internal void RequestUnstuck()
     {
         if (IsValid && Player.m_localPlayer)
@@ -906,7 +897,7 @@ internal static class AircraftDurability
     /// </summary>
     internal const float LegacyMaxHealth = 1800f;
 
-    // REQ-COMBAT-1: Valheim stores HP in a per-object WearNTear instance, not
+    // Valheim stores HP in a per-object WearNTear instance, not
     // its shared prefab. The owner sync preserves the damage fraction.
     internal static void Apply(Aircraft aircraft)
     {
