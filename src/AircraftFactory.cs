@@ -259,13 +259,13 @@ internal static class AircraftFactory
         var root = Child(parent, name, Vector3.zero).gameObject;
         var center = (a + b + c + d) / 4 + Vector3.up * camber;
         var back = Vector3.Cross(b - a, d - a).normalized * .02f;
-        var monsterMesh = new Mesh { name = name };
-        monsterMesh.vertices = new[] { a, b, c, d, center, a - back, b - back, c - back, d - back, center - back };
-        monsterMesh.uv = new[] { new Vector2(0,0), new Vector2(1,0), new Vector2(1,1), new Vector2(0,1), new Vector2(.5f,.5f), new Vector2(0,0), new Vector2(1,0), new Vector2(1,1), new Vector2(0,1), new Vector2(.5f,.5f) };
-        monsterMesh.triangles = new[] { 0,1,4, 1,2,4, 2,3,4, 3,0,4, 5,9,6, 6,9,7, 7,9,8, 8,9,5 };
-        monsterMesh.colors = Enumerable.Repeat(Color.white, 10).ToArray();
-        monsterMesh.RecalculateNormals(); monsterMesh.RecalculateBounds();
-        root.AddComponent<MeshFilter>().sharedMesh = monsterMesh;
+        var mesh = new Mesh { name = name };
+        mesh.vertices = new[] { a, b, c, d, center, a - back, b - back, c - back, d - back, center - back };
+        mesh.uv = new[] { new Vector2(0,0), new Vector2(1,0), new Vector2(1,1), new Vector2(0,1), new Vector2(.5f,.5f), new Vector2(0,0), new Vector2(1,0), new Vector2(1,1), new Vector2(0,1), new Vector2(.5f,.5f) };
+        mesh.triangles = new[] { 0,1,4, 1,2,4, 2,3,4, 3,0,4, 5,9,6, 6,9,7, 7,9,8, 8,9,5 };
+        mesh.colors = Enumerable.Repeat(Color.white, 10).ToArray();
+        mesh.RecalculateNormals(); mesh.RecalculateBounds();
+        root.AddComponent<MeshFilter>().sharedMesh = mesh;
         root.AddComponent<MeshRenderer>().sharedMaterial = material;
     }
     static void SetLayer(Transform t, int layer) { t.gameObject.layer = layer; foreach (Transform c in t) SetLayer(c, layer); }

@@ -65,11 +65,11 @@ internal class CargoUpgrades : MonoBehaviour
         internal void Upgrade(long sender, long id, bool wisp = false)
         {
             if (!view || !view.IsValid() || !view.IsOwner()) return;
-            Player p = Player.GetPlayer(id);
+            Player player = Player.GetPlayer(id);
             // The player must exist, be alive, belong to the sending peer, stand within 10 units
             // and pass ServiceAccess here. If any test fails, the request is dropped and no reply
             // is sent.
-            if (!p || p.IsDead() || p.GetOwner() != sender || Vector3.Distance(p.transform.position, transform.position) > 10f || !ServiceAccess.Allowed(transform.position, id)) return;
+            if (!player || player.IsDead() || player.GetOwner() != sender || Vector3.Distance(player.transform.position, transform.position) > 10f || !ServiceAccess.Allowed(transform.position, id)) return;
             string message = TryUpgrade(wisp);
             view.InvokeRPC(sender, "Skyfarer.ServiceReply", message);
         }
@@ -108,6 +108,6 @@ internal class CargoUpgrades : MonoBehaviour
         /// </summary>
         private static void Prefix(Container __instance)
         {
-            var u = __instance.GetComponent<CargoUpgrades>(); if (u) u.ApplySize();
+            var upgrades = __instance.GetComponent<CargoUpgrades>(); if (upgrades) upgrades.ApplySize();
         }
     }

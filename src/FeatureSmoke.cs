@@ -184,11 +184,11 @@ internal static class FeatureSmoke
             "Expanded mist clearing favours the front rather than the rear");
         // The rotation is saved, the plane is yawed 90 degrees, the forward point is tested again,
         // and then the rotation is restored so the later steps keep the original heading.
-        Quaternion turned = plane.transform.rotation;
+        Quaternion originalRotation = plane.transform.rotation;
         plane.Body.rotation = plane.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
         check((bool)inside.Invoke(native, [plane.transform.TransformPoint(new Vector3(0f, 3.6f, 40f))]),
             "Forward mist clearing turns with the aircraft");
-        plane.Body.rotation = plane.transform.rotation = turned;
+        plane.Body.rotation = plane.transform.rotation = originalRotation;
 
         // The three coal go to grid (4,5) in the last row of the six-row grid. Save is invoked by
         // reflection so the container record holds them before any unload, and CheckCargo looks
@@ -270,9 +270,9 @@ internal static class FeatureSmoke
         bool found = false;
         // Steps outward by (80, 0, 37) per step for up to 80 steps and takes the first point whose
         // generated height is below 15. For example, step 3 probes parked + (240, 0, 111).
-        for (int distance = 1; distance <= 80; ++distance)
+        for (int step = 1; step <= 80; ++step)
         {
-            Vector3 probe = parked + new Vector3(distance * 80f, 0f, distance * 37f);
+            Vector3 probe = parked + new Vector3(step * 80f, 0f, step * 37f);
             if (WorldGenerator.instance.GetHeight(probe) < 15f) { ocean = probe; found = true; break; }
         }
         check(found, "Located an ocean test site");

@@ -62,9 +62,9 @@ public class LandingGear : MonoBehaviour
     {
         if (!view || !view.IsValid()) return;
         bool owner = view.IsOwner();
-        float localSteering = view.GetZDO().GetFloat(SteeringKey, 0f);
-        float displacement = Vector3.Dot(body.linearVelocity, transform.forward);
-        remoteSpin = Mathf.Repeat(remoteSpin + displacement / Radius * Mathf.Rad2Deg * Time.deltaTime, 360f);
+        float syncedSteering = view.GetZDO().GetFloat(SteeringKey, 0f);
+        float forwardSpeed = Vector3.Dot(body.linearVelocity, transform.forward);
+        remoteSpin = Mathf.Repeat(remoteSpin + forwardSpeed / Radius * Mathf.Rad2Deg * Time.deltaTime, 360f);
         for (int i = 0; i < Wheels.Length; i++)
         {
             if (owner && Wheels[i].enabled)
@@ -76,7 +76,7 @@ public class LandingGear : MonoBehaviour
             }
             // Watchers place the wheels from the networked body transform and synced steering.
             Visuals[i].position = Wheels[i].transform.position - transform.up * 0.16f;
-            Visuals[i].rotation = transform.rotation * Quaternion.Euler(0f, i < 2 ? localSteering : 0f, 0f) *
+            Visuals[i].rotation = transform.rotation * Quaternion.Euler(0f, i < 2 ? syncedSteering : 0f, 0f) *
                 Quaternion.Euler(remoteSpin, 0f, 0f);
         }
     }

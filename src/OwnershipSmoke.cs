@@ -29,7 +29,7 @@ internal static class OwnershipSmoke
         var playerZdo = player.GetComponent<ZNetView>().GetZDO();
         long original = planeZdo.GetOwner();
         long originalPlayer = playerZdo.GetOwner();
-        long peer = player.GetPlayerID();
+        long playerId = player.GetPlayerID();
         long grantor = original + 12345L;
         var position = plane.Body.position;
         var playerPosition = player.transform.position;
@@ -53,20 +53,20 @@ internal static class OwnershipSmoke
 
             // A claim must not seize a seat until authenticated boarding reaches it.
             player.transform.position = plane.Seats[0].AttachPoint.position + Vector3.right * 10f;
-            Call("RPC_SeatRequest", new object[] { originalPlayer, peer, 0, 101 });
+            Call("RPC_SeatRequest", new object[] { originalPlayer, playerId, 0, 101 });
             check(plane.Occupant(0) == 0L, "Initial boarding still rejects players more than four metres away");
 
             player.transform.position = plane.Seats[0].AttachPoint.position;
-            Call("RPC_SeatRequest", new object[] { grantor, peer, 0, 102 });
+            Call("RPC_SeatRequest", new object[] { grantor, playerId, 0, 102 });
             check(plane.Occupant(0) == 0L && planeZdo.GetOwner() == original,
                 "Unauthenticated boarding cannot claim the pilot seat or aircraft");
 
             playerZdo.SetOwner(grantor);
             player.transform.position = plane.Seats[1].AttachPoint.position;
-            Call("RPC_SeatRequest", new object[] { grantor, peer, 1, 103 });
-            check(plane.Occupant(1) == peer && planeZdo.GetOwner() == original,
+            Call("RPC_SeatRequest", new object[] { grantor, playerId, 1, 103 });
+            check(plane.Occupant(1) == playerId && planeZdo.GetOwner() == original,
                 "Passenger boarding reserves the seat without taking aircraft ownership");
-            Call("RPC_SeatRelease", new object[] { grantor, peer, 1 });
+            Call("RPC_SeatRelease", new object[] { grantor, playerId, 1 });
 
             // Simulate an aircraft that has moved since its owner last published it.
             plane.Body.isKinematic = false;
@@ -76,8 +76,8 @@ internal static class OwnershipSmoke
             plane.Body.angularVelocity = new Vector3(.1f, .2f, .3f);
             Physics.SyncTransforms();
             player.transform.position = plane.Seats[0].AttachPoint.position;
-            Call("RPC_SeatRequest", new object[] { grantor, peer, 0, 104 });
-            check(plane.Occupant(0) == peer && planeZdo.GetOwner() == grantor,
+            Call("RPC_SeatRequest", new object[] { grantor, playerId, 0, 104 });
+            check(plane.Occupant(0) == playerId && planeZdo.GetOwner() == grantor,
                 "Authenticated pilot boarding transfers aircraft ownership to the pilot peer");
             check(Vector3.Distance(planeZdo.GetPosition(), plane.Body.position) < .001f &&
                 Quaternion.Angle(planeZdo.GetRotation(), plane.Body.rotation) < .01f &&
@@ -99,7 +99,7 @@ internal static class OwnershipSmoke
             Call("RPC_SeatReply", new object[] { original, 0, 105, true, .42f });
             check(!player.IsAttached(), "Seat replies from a peer other than the recorded grantor are ignored");
             Call("RPC_SeatReply", new object[] { grantor, 0, 104, true, .42f });
-            check(!player.IsAttached() && plane.Occupant(0) == peer,
+            check(!player.IsAttached() && plane.Occupant(0) == playerId,
                 "Stale seat replies cannot attach or release a newer reservation");
             Call("RPC_SeatReply", new object[] { grantor, 0, 105, true, .42f });
             check(player.IsAttached() && player.GetDoodadController() == plane.Seats[0],
@@ -110,22 +110,22 @@ internal static class OwnershipSmoke
             // a spoofed one does not.
             for (int seat = 0; seat < 5; seat++)
             {
-                planeZdo.Set(Aircraft.SeatKeys[seat], peer);
+                planeZdo.Set(Aircraft.SeatKeys[seat], playerId);
                 player.transform.position = plane.Seats[seat].AttachPoint.position + Vector3.right * 50f;
                 heartbeats[seat] = Time.time - 7f;
-                Call("RPC_Heartbeat", new object[] { original, peer, seat });
+                Call("RPC_Heartbeat", new object[] { original, playerId, seat });
                 Audit();
-                check(plane.Occupant(seat) == peer && Time.time - heartbeats[seat] < .01f,
+                check(plane.Occupant(seat) == playerId && Time.time - heartbeats[seat] < .01f,
                     $"Authenticated heartbeat keeps seat {seat} occupied with 50 metres of position lag");
 
                 heartbeats[seat] = Time.time - 7f;
-                Call("RPC_Heartbeat", new object[] { grantor, peer, seat });
+                Call("RPC_Heartbeat", new object[] { grantor, playerId, seat });
                 Audit();
                 check(plane.Occupant(seat) == 0L,
                     $"Seat {seat} expires after missing heartbeats; spoofed heartbeats cannot renew it");
             }
 
-            planeZdo.Set(Aircraft.SeatKeys[1], peer + 123456L);
+            planeZdo.Set(Aircraft.SeatKeys[1], playerId + 123456L);
             heartbeats[1] = Time.time;
             Audit();
             check(plane.Occupant(1) != 0L, "Temporarily unstreamed seated player gets heartbeat grace after handoff");

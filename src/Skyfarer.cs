@@ -414,14 +414,14 @@ public class Aircraft : MonoBehaviour
         }
         // The owner uses its live throttle, others the synced one; at throttle 0.5 the propeller
         // turns 650 degrees per second and the light intensity is 1.6.
-        float playing = view.IsOwner() ? throttle : view.GetZDO().GetFloat(ThrottleKey, 0f);
+        float shownThrottle = view.IsOwner() ? throttle : view.GetZDO().GetFloat(ThrottleKey, 0f);
         if (Propeller)
         {
-            Propeller.Rotate(0f, 0f, (50f + playing * 1200f) * Time.deltaTime, Space.Self);
+            Propeller.Rotate(0f, 0f, (50f + shownThrottle * 1200f) * Time.deltaTime, Space.Self);
         }
         if (EngineLight)
         {
-            EngineLight.intensity = 0.7f + playing * 1.8f;
+            EngineLight.intensity = 0.7f + shownThrottle * 1.8f;
         }
         var player = Player.m_localPlayer;
         if (!player || (player.GetDoodadController() as SkySeat)?.Aircraft != this)
@@ -594,11 +594,11 @@ public class Aircraft : MonoBehaviour
         float gravityUp = Mathf.Max(0.1f, -Physics.gravity.y);
         float lift = gravityUp * authority;
         // True when no wheel touches and the body is less than 0.9 m above water level.
-        bool ashore = !grounded && position.y < waterLevel + 0.9f;
+        bool afloat = !grounded && position.y < waterLevel + 0.9f;
         // Airborne, the target velocity points along the nose at throttle times top speed, so
         // pitch also sets climb or descent.
         var commanded = forward * (throttle * SkyfarerSettings.TopSpeed);
-        if (ashore)
+        if (afloat)
         {
             // Near the water surface the propellers are the only meaningful drive;
             // horizontal speed follows their current thrust.
@@ -651,10 +651,10 @@ public class Aircraft : MonoBehaviour
                     Quaternion.Euler(-Mathf.Max(0f, climb) * 4f * aero, 0f, 0f);
                 // Speed along the ground-projected nose; negative when rolling backward, which
                 // reverses the yaw.
-                float slope = Vector3.Dot(velocity, desiredForward);
+                float forwardSpeed = Vector3.Dot(velocity, desiredForward);
                 // Yaw rate is speed over 4.8 times the tangent of the first wheel's steer angle,
                 // in degrees per second, capped at 30; 4.8 m/s at 10 degrees gives about 10 deg/s.
-                float yaw = Mathf.Clamp(slope / 4.8f *
+                float yaw = Mathf.Clamp(forwardSpeed / 4.8f *
                     Mathf.Tan(Gear.Wheels[0].steerAngle * Mathf.Deg2Rad) * Mathf.Rad2Deg, -30f, 30f);
                 // Yaw turns about the ground normal while the attitude slews toward the target at
                 // 3.5 per second.
@@ -666,7 +666,7 @@ public class Aircraft : MonoBehaviour
         {
             // On the water only an explicit reverse input yaws the hull in place.
             // Airborne control uses pitch, yaw and roll so a turn banks into it.
-            var torque = ashore && reverse
+            var torque = afloat && reverse
                 ? new Vector3(0f, -(rudder + roll) * 28f, 0f) * Mathf.Max(0.3f, aero)
                 : new Vector3(-climb * 45f, rudder * 28f, -roll * 85f) * aero;
             // The vector's length is degrees per second about its direction, applied as a rotation
@@ -707,7 +707,7 @@ public class Aircraft : MonoBehaviour
         float width = 690f;
         float left = (Screen.width - width) / 2f;
         float top = Screen.height - 180;
-        var player1 = player.GetDoodadController() as SkySeat;
+        var seat = player.GetDoodadController() as SkySeat;
         GUI.Box(new Rect(left, top, width, 140), GUIContent.none);
         GUI.Label(new Rect(left, top + 5, width, 27), "SURTLING SKYFARER", titleStyle);
         // Counts passenger seats 1 to 4 only.
@@ -721,9 +721,9 @@ public class Aircraft : MonoBehaviour
         }
         float shownThrottle = view.IsOwner() ? throttle : view.GetZDO().GetFloat(ThrottleKey, 0f);
         GUI.Label(new Rect(left, top + 33, width, 24), string.Format("{0}   •   Throttle {1:P0}   •   Speed {2:F0} m/s   •   Passengers {3}/4",
-            player1.Index == 0 ? "PILOT" : "PASSENGER", shownThrottle, body.linearVelocity.magnitude, passengers), textStyle);
+            seat.Index == 0 ? "PILOT" : "PASSENGER", shownThrottle, body.linearVelocity.magnitude, passengers), textStyle);
         GUI.Label(new Rect(left, top + 59, width, 23),
-            player1.Index == 0
+            seat.Index == 0
                 ? "Shift / Ctrl  throttle     W / S  nose down / up     A / D  roll"
                 : "Throttle stays set while someone remains aboard.",
             textStyle);
