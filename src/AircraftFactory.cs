@@ -102,7 +102,7 @@ internal static class AircraftFactory
         var coreObject = Object.Instantiate(pm.GetPrefab("SurtlingCore").transform.Find("attach").gameObject, engine, false);
         coreObject.name = "Bound Surtling core";
         coreObject.transform.localPosition = new Vector3(0, .53f, 0);
-        coreObject.transform.localScale = Vector3.one * (1.15f * 2f);
+        coreObject.transform.localScale = Vector3.one * 2.3f;
         foreach (var c in coreObject.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(c);
         foreach (var g in coreObject.GetComponentsInChildren<LODGroup>(true)) Object.DestroyImmediate(g);
         // Four-bladed propeller
@@ -152,11 +152,11 @@ internal static class AircraftFactory
         {
             var previewPath = Environment.GetEnvironmentVariable("SKYFARER_PREVIEW");
             int previewSize = string.IsNullOrEmpty(previewPath) ? 128 : 1024;
-            var render = Jotunn.Managers.RenderManager.Instance.Render(new Jotunn.Managers.RenderManager.RenderRequest(go)
+            var render = RenderManager.Instance.Render(new RenderManager.RenderRequest(go)
             {
                 Width = previewSize,
                 Height = previewSize,
-                Rotation = Jotunn.Managers.RenderManager.IsometricRotation,
+                Rotation = RenderManager.IsometricRotation,
                 ParticleSimulationTime = -1
             });
             if (render) { piece.m_icon = render; if (!string.IsNullOrEmpty(previewPath)) File.WriteAllBytes(previewPath, render.texture.EncodeToPNG()); }

@@ -26,14 +26,14 @@ internal class CargoUpgrades : MonoBehaviour
         /// </summary>
         internal const string TierKey = "skyfarer.cargoTier";
         internal const string WispKey = "skyfarer.wisp";
-        private ZNetView view; private global::Container container;
+        private ZNetView view; private Container container;
         /// <summary>
         /// The stored tier is clamped to 0..2, and a missing or invalid view reads as 0.
         /// </summary>
         internal int Tier => view && view.IsValid() ? Mathf.Clamp(view.GetZDO().GetInt(TierKey), 0, 2) : 0;
         private void Awake()
         {
-            view = GetComponent<ZNetView>(); container = GetComponent<global::Container>();
+            view = GetComponent<ZNetView>(); container = GetComponent<Container>();
             if (!view.IsValid()) return;
             ApplySize();
             view.Register<long, bool>("Skyfarer.Upgrade", Upgrade); view.Register<string>("Skyfarer.ServiceReply", Reply);
@@ -42,7 +42,7 @@ internal class CargoUpgrades : MonoBehaviour
         internal void ApplySize()
         {
             if (!view) view = GetComponent<ZNetView>();
-            if (!container) container = GetComponent<global::Container>();
+            if (!container) container = GetComponent<Container>();
             if (!view || !view.IsValid() || !container || container.GetInventory() is null) return;
             // Each tier adds two rows: tier 0 gives 2 rows, tier 1 gives 4 and tier 2 gives 6.
             int height = 2 + Tier * 2; container.m_height = height; container.GetInventory().SetHeight(height);

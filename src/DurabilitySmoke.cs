@@ -19,7 +19,7 @@ internal static class DurabilitySmoke
     /// is stored.
     /// </summary>
     internal static float Health(Aircraft aircraft) =>
-        aircraft.GetComponent<ZNetView>().GetZDO().GetFloat(global::ZDOVars.s_health, aircraft.GetComponent<WearNTear>().m_health);
+        aircraft.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, aircraft.GetComponent<WearNTear>().m_health);
 
     internal static IEnumerator Run(Aircraft main, System.Action<bool, string> check)
     {
@@ -68,7 +68,7 @@ internal static class DurabilitySmoke
         // An old stored maximum of 1800 with 900 health is half health; rescaled to 6400, that is
         // 3200.
         zdo.Set(AircraftDurability.MaxHealthKey, 1800f);
-        zdo.Set(global::ZDOVars.s_health, 900f);
+        zdo.Set(ZDOVars.s_health, 900f);
         AircraftDurability.Apply(plane);
         check(Health(plane) == 3200f, "Legacy 1800-health aircraft preserves its half-health condition");
 

@@ -29,7 +29,7 @@ internal static class KeyboardSmoke
             {
         // A KeyboardState holding only this key replaces the previous state, which releases the
         // earlier key.
-        InputState.Change((InputControl)keyboard, new KeyboardState(key));
+        InputState.Change(keyboard, new KeyboardState(key));
                 float until = Time.time + 0.2f;
                 while (Time.time < until)
                 {
@@ -52,7 +52,7 @@ internal static class KeyboardSmoke
                     key + " key leaves the pilot seated");
             }
             // With both rudder keys held, the rudder must return to 0.
-            InputState.Change((InputControl)keyboard, new KeyboardState(Key.Q, Key.E));
+            InputState.Change(keyboard, new KeyboardState(Key.Q, Key.E));
             float bothUntil = Time.time + 0.2f;
             while (Time.time < bothUntil)
             {

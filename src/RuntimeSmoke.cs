@@ -194,10 +194,9 @@ public class RuntimeSmoke : MonoBehaviour
             float diagnosticTime = 0f;
             while (saved && saved.IsValid && (saved.HasRiders() || saved.Throttle != 0f) && Time.time < cutoffDeadline)
             {
-                Transform local = player.transform;
                 reloadBody.position = reloadPosition = saved.transform.position +
                     new Vector3(30f, 3f, 0f);
-                local.position = reloadPosition;
+                player.transform.position = reloadPosition;
                 reloadBody.linearVelocity = Vector3.zero;
                 Physics.SyncTransforms();
                 player.GetComponent<ZSyncTransform>().SyncNow();
