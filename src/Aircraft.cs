@@ -70,7 +70,7 @@ internal class AircraftServices : MonoBehaviour
         var data = CargoLinks.Find(link, true);
         // The wisp flag is read from the chest's record, not the craft's, and the wisp field stops
         // the light from being rebuilt every frame once it exists.
-        if (data == null || !data.GetBool("skyfarer.wisp") || wisp) return;
+        if (data == null || !data.GetBool(CargoUpgrades.WispKey) || wisp) return;
         wisp = new GameObject("Bound Skyfarer wisp");
         wisp.transform.SetParent(transform, false);
         wisp.transform.localPosition = new(0, 3.6f, 2.4f);
@@ -349,7 +349,7 @@ internal class SkyCargo : MonoBehaviour
     /// </summary>
     private void ParentDestroyed(ZDO data)
     {
-        if (view && view.IsValid() && data.GetPrefab() == "Wise_SurtlingSkyfarer".GetStableHashCode() && data.GetString(CargoLinks.Key).Length > 0 &&
+        if (view && view.IsValid() && data.GetPrefab() == AircraftFactory.PrefabName.GetStableHashCode() && data.GetString(CargoLinks.Key).Length > 0 &&
             data.GetString(CargoLinks.Key) == view.GetZDO().GetString(CargoLinks.Key) && view.IsOwner()) Release();
     }
 
@@ -404,7 +404,7 @@ internal static class CargoLinks
         ResetSession();
         var link = data.GetString(Key);
         if (link.Length == 0) return;
-        if (data.GetPrefab() == "Wise_SurtlingSkyfarer".GetStableHashCode()) Planes[link] = data.m_uid;
+        if (data.GetPrefab() == AircraftFactory.PrefabName.GetStableHashCode()) Planes[link] = data.m_uid;
         else if (data.GetPrefab() == CargoHold.PrefabName.GetStableHashCode()) Chests[link] = data.m_uid;
     }
 
@@ -437,7 +437,7 @@ internal static class CargoLinks
     {
         if (!index.TryGetValue(link, out var id)) return null;
         var data = manager.GetZDO(id);
-        var prefab = (cargo ? CargoHold.PrefabName : "Wise_SurtlingSkyfarer").GetStableHashCode();
+        var prefab = (cargo ? CargoHold.PrefabName : AircraftFactory.PrefabName).GetStableHashCode();
         if (data == null || !data.IsValid() || data.GetPrefab() != prefab || data.GetString(Key) != link) return null;
         return data;
     }

@@ -180,7 +180,7 @@ internal static class AircraftFactory
                     Cube(frame, "Laminated spring", new Vector3(x * .83f, -.36f - spring * .06f, a), new Vector3(.15f, .05f, 1.1f - spring * .2f), iron, false);
                 var suspension = Child(frame, "Wheel suspension " + index, new Vector3(x, -.5f, a));
                 var collider = suspension.gameObject.AddComponent<WheelCollider>();
-                collider.radius = .72f; collider.mass = 25f; collider.suspensionDistance = .32f;
+                collider.radius = LandingGear.Radius; collider.mass = 25f; collider.suspensionDistance = .32f;
                 collider.suspensionSpring = new JointSpring { spring = 40000f, damper = 4200f, targetPosition = .5f };
                 collider.forceAppPointDistance = .45f; collider.wheelDampingRate = .1f;
                 collider.forwardFriction = new WheelFrictionCurve { extremumSlip = .4f, extremumValue = 1f, asymptoteSlip = .8f, asymptoteValue = .5f, stiffness = 1f };

@@ -60,7 +60,7 @@ internal static class FeatureSmoke
         {
             List<ZDO> records = new();
             int index = 0;
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("Wise_SurtlingSkyfarer", records, ref index)) yield return null;
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(AircraftFactory.PrefabName, records, ref index)) yield return null;
             ZDO data = records.Single(z => z.GetBool("skyfarer.featureTest"));
             Move(player, data.GetPosition() + Vector3.right * 20f);
             // Waits up to 25 s for the tagged record to become a live instance after the player
@@ -163,11 +163,11 @@ internal static class FeatureSmoke
         // the record flag and item count are read.
         upgrade.Request(true);
         yield return new WaitForSeconds(.2f);
-        check(cargo.GetComponent<ZNetView>().GetZDO().GetBool("skyfarer.wisp") &&
+        check(cargo.GetComponent<ZNetView>().GetZDO().GetBool(CargoUpgrades.WispKey) &&
                 cargo.Container.GetInventory().CountItems("$item_wisp") == 0,
             "Binding a wisp consumes one item and persists on the cargo record");
         Demister mist = plane.GetComponent<AircraftServices>().Mist;
-        check(mist && Demister.GetDemisters().Contains(mist) && mist.m_forceField.endRange == 35f,
+        check(mist && Demister.GetDemisters().Contains(mist) && mist.m_forceField.endRange == AircraftServices.MistRadius,
             "Bound wisp registers a larger native 35 metre mist-clearing volume");
         Vector3 bound = plane.transform.InverseTransformPoint(mist.transform.position);
         // The demister's centre must sit at local z 10.6 m, within 0.05 m.
@@ -334,7 +334,7 @@ internal static class FeatureSmoke
         deadline = Time.time + 3f;
         while (plane.GetComponent<AircraftServices>().Mist == null && Time.time < deadline) yield return null;
         Demister mist = plane.GetComponent<AircraftServices>().Mist;
-        check(mist && mist.m_forceField.endRange == 35f &&
+        check(mist && mist.m_forceField.endRange == AircraftServices.MistRadius &&
                 Mathf.Abs(plane.transform.InverseTransformPoint(mist.transform.position).z - 10.6f) < .05f,
             "Saved wisp returns with the expanded forward clearing area");
     }

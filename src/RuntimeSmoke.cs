@@ -134,7 +134,7 @@ public class RuntimeSmoke : MonoBehaviour
             int reloadSearch = 0;
             // The search runs over several frames. reloadSearch carries the position between
             // calls, and the call returns true once every matching ZDO has been collected.
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("Wise_SurtlingSkyfarer",
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(AircraftFactory.PrefabName,
                 persisted, ref reloadSearch)) yield return null;
             Check(persisted.Count > 0, "Saved aircraft exists in the chunked world database");
             // The saved plane is picked out by its stored throttle, 0.57 within 0.001, which is
@@ -227,7 +227,7 @@ public class RuntimeSmoke : MonoBehaviour
         yield return new WaitForFixedUpdate();
         Check(plane.IsValid, "Spawned aircraft has a live ZDO");
         root.GetComponent<ZNetView>().GetZDO().Set("skyfarer.vtol", true);
-        Check(root.GetComponent<ZNetView>().GetZDO().GetPrefab() == "Wise_SurtlingSkyfarer".GetStableHashCode(),
+        Check(root.GetComponent<ZNetView>().GetZDO().GetPrefab() == AircraftFactory.PrefabName.GetStableHashCode(),
             "Prefab ID registered for saving");
         Check(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>()
             .m_itemData.m_shared.m_buildPieces.m_pieces.Contains(AircraftFactory.Prefab),
