@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace Wise.Skyfarer;
+namespace Wise.Skyfarer.Older;
 
 public class Aircraft : MonoBehaviour
 {
