@@ -36,14 +36,14 @@ internal class AircraftServices : MonoBehaviour
     /// </summary>
     internal static readonly Vector3 MistOffset = new(0, 0, 8.2f);
     private Aircraft plane;
-    private bool menu;
+    private bool menuOpen;
     /// <summary>
     /// The craft whose menu was toggled last; IsOpen reads only this one, and the input and cursor
     /// patches rely on that.
     /// </summary>
     private static AircraftServices active;
     private GameObject wisp;
-    internal static bool IsOpen => active && active.menu;
+    internal static bool IsOpen => active && active.menuOpen;
     internal Demister Mist { get; private set; }
     private void Awake() => plane = GetComponent<Aircraft>();
 
@@ -53,8 +53,8 @@ internal class AircraftServices : MonoBehaviour
     /// </summary>
     internal void Open()
     {
-        if (active && active != this) active.menu = false;
-        menu = !menu;
+        if (active && active != this) active.menuOpen = false;
+        menuOpen = !menuOpen;
         active = this;
     }
 
@@ -62,9 +62,9 @@ internal class AircraftServices : MonoBehaviour
     {
         // The menu also closes when the player is gone, dead, attached to something, or more than
         // 10 units away, so it can't stay open behind the player.
-        if (menu && ZInput.GetKeyDown(KeyCode.Escape, true)) menu = false;
+        if (menuOpen && ZInput.GetKeyDown(KeyCode.Escape, true)) menuOpen = false;
         var player = Player.m_localPlayer;
-        if (menu && (!player || player.IsDead() || player.IsAttached() || Vector3.Distance(player.transform.position, transform.position) > 10)) menu = false;
+        if (menuOpen && (!player || player.IsDead() || player.IsAttached() || Vector3.Distance(player.transform.position, transform.position) > 10)) menuOpen = false;
         if (!plane || !plane.IsValid) return;
         var link = GetComponent<ZNetView>().GetZDO().GetString(CargoLinks.Key);
         var data = CargoLinks.Find(link, true);
@@ -109,7 +109,7 @@ internal class AircraftServices : MonoBehaviour
     /// </summary>
     private void OnGUI()
     {
-        if (!menu) return;
+        if (!menuOpen) return;
         var width = 460f;
         var height = 260f;
         var x = (Screen.width - width) * 0.5f;
@@ -124,9 +124,9 @@ internal class AircraftServices : MonoBehaviour
         if (GUI.Button(new(x + 20, y + 160, width - 40, 32), "Unstuck: lift and level the parked aircraft"))
         {
             plane.RequestUnstuck();
-            menu = false;
+            menuOpen = false;
         }
-        if (GUI.Button(new(x + 20, y + height - 50, width - 40, 30), "Close")) menu = false;
+        if (GUI.Button(new(x + 20, y + height - 50, width - 40, 30), "Close")) menuOpen = false;
     }
 }
 
